@@ -37,7 +37,7 @@ namespace cymeDex.Router
             // Each row must start with a newline and three spaces and hold a tone number followed
             // by a decimal with a fractional part. A repeated tone number makes Add throw
             // ArgumentException.
-            for (Match m = Regex.Match(tableText, "\n   ([0-9]+)[\t ]*(-?[0-9]+\\.[0-9]+).*\n"); m.Success; m = m.NextMatch())
+            for (Match m = Regex.Match(tableText, "\n   ([0-9]+)[\t ]*(-?[0-9]+\\.[0-9]+).*"); m.Success; m = m.NextMatch())
             {
                 result.Add(int.Parse(m.Groups[1].Value), double.Parse(m.Groups[2].Value));
             }
@@ -59,7 +59,7 @@ namespace cymeDex.Router
             Dictionary<int, int> result = new Dictionary<int, int>();
 
             // The same row layout as the double table, but both columns are whole numbers.
-            for (Match m = Regex.Match(tableText, "\n   ([0-9]+)[\t ]*?([0-9]+).*\n"); m.Success; m = m.NextMatch())
+            for (Match m = Regex.Match(tableText, "\n   ([0-9]+)[\t ]*?([0-9]+).*"); m.Success; m = m.NextMatch())
             {
                 result.Add(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value));
             }
@@ -534,9 +534,9 @@ namespace cymeDex.Router
             // Null bytes become spaces, so the cmdline arguments and the environ entries come out
             // space-separated. The echo lines put a marker between the three outputs, which the
             // regexes below read as "@$@".
-            string procText = _routerHttp.SendCommand(String.Format("cat /proc/{0:G}/cmdline; echo @\\\\$@; cat /proc/{0:G}/environ; echo @\\\\$@; cat /proc/{0:G}/status", pid)).Replace("\0", " ");
+            string procText = _routerHttp.SendCommand(String.Format("cat /proc/{0:G}/cmdline; echo @\\$@; cat /proc/{0:G}/environ; echo @\\$@; cat /proc/{0:G}/status", pid)).Replace("\0", " ");
 
-            result.CommandLine = Regex.Match(procText, "(.*?)@\\$@").Groups[1].Value;
+            result.CommandLine = Regex.Match(procText, "(?s)(.*?)@\\$@").Groups[1].Value;
 
             // When the process does not exist, cat reports an error in place of the command line.
             // CommandLine is then null and every other field keeps its default.
