@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Reflection;
 
@@ -39,7 +40,7 @@ namespace cymeDex.Router
             // ArgumentException.
             for (Match m = Regex.Match(tableText, "\n   ([0-9]+)[\t ]*(-?[0-9]+\\.[0-9]+).*"); m.Success; m = m.NextMatch())
             {
-                result.Add(int.Parse(m.Groups[1].Value), double.Parse(m.Groups[2].Value));
+                result.Add(int.Parse(m.Groups[1].Value), double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
             }
 
             return result;
@@ -186,18 +187,18 @@ namespace cymeDex.Router
 
                     Match m = Regex.Match(connStats, "SNR \\(dB\\):\t(-?[0-9]*\\.[0-9]*)\t\t(-?[0-9]*\\.[0-9]*)\n");
 
-                    result.DownstreamSync.SnrMargin = decimal.Parse(m.Groups[1].Value);
-                    result.UpstreamSync.SnrMargin = decimal.Parse(m.Groups[2].Value);
+                    result.DownstreamSync.SnrMargin = decimal.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                    result.UpstreamSync.SnrMargin = decimal.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
 
                     m = Regex.Match(connStats, "Attn\\(dB\\):\t(-?[0-9]*\\.[0-9]*)\t\t(-?[0-9]*\\.[0-9]*)\n");
 
-                    result.DownstreamSync.Attenuation = decimal.Parse(m.Groups[1].Value);
-                    result.UpstreamSync.Attenuation = decimal.Parse(m.Groups[2].Value);
+                    result.DownstreamSync.Attenuation = decimal.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                    result.UpstreamSync.Attenuation = decimal.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
 
                     m = Regex.Match(connStats, "Pwr\\(dBm\\):\t(-?[0-9]*\\.[0-9]*)\t\t(-?[0-9]*\\.[0-9]*)\n");
 
-                    result.DownstreamSync.Power = decimal.Parse(m.Groups[1].Value);
-                    result.UpstreamSync.Power = decimal.Parse(m.Groups[2].Value);
+                    result.DownstreamSync.Power = decimal.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                    result.UpstreamSync.Power = decimal.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
 
                     m = Regex.Match(connStats, "Max\\(Kbps\\):\t([0-9]*)\t\t([0-9]*)\n");
 
@@ -273,7 +274,7 @@ namespace cymeDex.Router
             Match uptimeMatch = Regex.Match(uptimeText, "([0-9]*\\.[0-9]*) ([0-9]*\\.[0-9]*)");
 
             // /proc/uptime holds two numbers, and the second one is ignored.
-            return double.Parse(uptimeMatch.Groups[1].Value); // Only the first part (uptime in seconds).
+            return double.Parse(uptimeMatch.Groups[1].Value, CultureInfo.InvariantCulture); // Only the first part (uptime in seconds).
         }
 
         private uint[] GetBytesTransferred()
@@ -468,7 +469,6 @@ namespace cymeDex.Router
         public string GetAdvancedStats()
         {
             return String.Format(
-"------------------------------\r\nadslctl info --linediag\r\n------------------------------\r\n\r\n" +
 "------------------------------\r\nadslctl info --linediag\r\n------------------------------\r\n\r\n{0}\r\n\r\n" +
 "------------------------------\r\nadslctl info --stats\r\n------------------------------\r\n\r\n{1}",
                 _routerHttp.SendCommand("adslctl info --linediag"),
@@ -483,8 +483,8 @@ namespace cymeDex.Router
 
         public void SetTargetSnrm(double targetSnrm)
         {
-            // The value is formatted with N1 in the current culture, so 6 is sent as "6.0".
-            _routerHttp.SendCommand(String.Format("adslctl configure --snr {0:N1}", targetSnrm));
+            // The value is formatted with N1 in the invariant culture, so 6 is sent as "6.0".
+            _routerHttp.SendCommand(String.Format(CultureInfo.InvariantCulture, "adslctl configure --snr {0:N1}", targetSnrm));
         }
 
         public double PerformSpeedTest(string url, double size)
@@ -494,8 +494,8 @@ namespace cymeDex.Router
             string result = _routerHttp.SendCommand(String.Format("cat /proc/uptime; wget -O /dev/null {0}; cat /proc/uptime", QuoteShellArgument(url)));
 
             Match m = Regex.Match(result, "([0-9]*\\.[0-9]*) ([0-9]*\\.[0-9]*)\n");
-            double firstTime = double.Parse(m.Groups[1].Value);
-            double secondTime = double.Parse(m.NextMatch().Groups[1].Value);
+            double firstTime = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+            double secondTime = double.Parse(m.NextMatch().Groups[1].Value, CultureInfo.InvariantCulture);
 
             double interval = secondTime - firstTime;
             // The rate uses the units of size per second. For example, size 1000 over an interval
@@ -573,6 +573,7 @@ namespace cymeDex.Router
                 result.VmData = RegexAndParse<int>(procText, "VmData:[\t ]+([0-9]*)", 1);
                 result.VmStk = RegexAndParse<int>(procText, "VmStk:[\t ]+([0-9]*)", 1);
                 result.VmExe = RegexAndParse<int>(procText, "VmExe:[\t ]+([0-9]*)", 1);
+                result.VmLib = RegexAndParse<int>(procText, "VmLib:[\t ]+([0-9]*)", 1);
                 result.Threads = RegexAndParse<int>(procText, "Threads:[\t ]+([0-9]*)", 1);
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -15,6 +16,11 @@ namespace cymeDex.Router.Tests
     {
         private RouterStandIn _standIn = new RouterStandIn(FreePort());
         private DG834GT _router;
+
+        /// <summary>
+        /// A culture that writes 6.5 as 6,5 and reads "6.5" as 65, for the jobs that send or read decimals.
+        /// </summary>
+        private static readonly CultureInfo CommaDecimals = new CultureInfo("de-DE");
 
         public DG834GTTests()
         {
@@ -57,6 +63,7 @@ namespace cymeDex.Router.Tests
         [Fact]
         public void ConnectionDetails()
         {
+            CultureInfo.CurrentCulture = CommaDecimals;
             _router.Resync();
             DG834GT.ConnectionDetails details = _router.RouterInfo.ConnectionDetails;
             var bits = _router.RouterInfo.BitLoading;
@@ -116,6 +123,7 @@ namespace cymeDex.Router.Tests
         [Fact]
         public void PerToneTables()
         {
+            CultureInfo.CurrentCulture = CommaDecimals;
             var tones = Enumerable.Range(0, 256);
 
             Assert.Equal(tones, _router.RouterInfo.BitLoading.Keys);
@@ -131,6 +139,7 @@ namespace cymeDex.Router.Tests
         [Fact]
         public void UptimeAndUpdate()
         {
+            CultureInfo.CurrentCulture = CommaDecimals;
             DG834GT.RouterData old = _router.RouterInfo;
             double uptime = old.Uptime;
             Thread.Sleep(200);
@@ -143,6 +152,7 @@ namespace cymeDex.Router.Tests
         [Fact]
         public void BytesTransferredAndSpeedTest()
         {
+            CultureInfo.CurrentCulture = CommaDecimals;
             Assert.Equal(new uint[] { 0, 0 }, _router.RouterInfo.BytesTransferred);
             string url = ServeDownload(400000);
             int syncRate = _router.RouterInfo.ConnectionDetails.DownstreamSync.SyncRate;
@@ -173,6 +183,7 @@ namespace cymeDex.Router.Tests
         [Fact]
         public void TargetSnrMarginAndResync()
         {
+            CultureInfo.CurrentCulture = CommaDecimals;
             int syncRate = _router.RouterInfo.ConnectionDetails.DownstreamSync.SyncRate;
             _router.SetTargetSnrm(12);
             _router.Resync();
