@@ -339,8 +339,8 @@ namespace cymeDex.Router
 
         private string GetLanMacAddress()
         {
-            var n = _routerHttp.SendCommand("ifconfig ath0");
-            var m = Regex.Match(n, "HWaddr ([A-F0-9:]*)");
+            var ifConfigResult = _routerHttp.SendCommand("ifconfig ath0");
+            var m = Regex.Match(ifConfigResult, "HWaddr ([A-F0-9:]*)");
             // The colons are removed, so 00:1A:2B:3C:4D:5E becomes 001A2B3C4D5E. No match gives an
             // empty string.
             return m.Groups[1].Value.Replace(":", "");
