@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using System.Reflection;
 
 namespace cymeDex.Router
 {
@@ -68,10 +67,10 @@ namespace cymeDex.Router
             return result;
         }
 
-        private Dictionary<int, int> GetBitLoading() { string result = _routerHttp.SendCommand("adslctl info --Bits"); return ParseAdslTableInt(result); }
-        private Dictionary<int, double> GetSnrTable() { string result = _routerHttp.SendCommand("adslctl info --SNR"); return ParseAdslTableDouble(result); }
-        private Dictionary<int, double> GetQlnTable() { string result = _routerHttp.SendCommand("adslctl info --QLN"); return ParseAdslTableDouble(result); }
-        private Dictionary<int, double> GetHlogTable() { string result = _routerHttp.SendCommand("adslctl info --Hlog"); return ParseAdslTableDouble(result); }
+        private Dictionary<int, int> GetBitLoading() { return ParseAdslTableInt(_routerHttp.SendCommand("adslctl info --Bits")); }
+        private Dictionary<int, double> GetSnrTable() { return ParseAdslTableDouble(_routerHttp.SendCommand("adslctl info --SNR")); }
+        private Dictionary<int, double> GetQlnTable() { return ParseAdslTableDouble(_routerHttp.SendCommand("adslctl info --QLN")); }
+        private Dictionary<int, double> GetHlogTable() { return ParseAdslTableDouble(_routerHttp.SendCommand("adslctl info --Hlog")); }
 
         /// <summary>
         /// Converts a string into a ProcessRunState defined in this class.
@@ -137,17 +136,14 @@ namespace cymeDex.Router
                 // A blank VSZ column, as for kernel threads, leaves vmSize at 0.
                 int.TryParse(m.Groups[3].Value, out vmSize);
 
-                var runState = StringToRunState(m.Groups[4].Value);
-                var priority = StringToPriority(m.Groups[6].Value);
-
                 processList.Add(new RouterProcess()
                 {
                     Pid = int.Parse(m.Groups[1].Value),
                     UserId = m.Groups[2].Value,
                     VmSize = vmSize,
-                    RunState = runState,
+                    RunState = StringToRunState(m.Groups[4].Value),
                     isPaging = (m.Groups[5].Value == "W"),
-                    Priority = priority,
+                    Priority = StringToPriority(m.Groups[6].Value),
                     CommandLine = m.Groups[7].Value
                 });
             }
@@ -328,9 +324,7 @@ namespace cymeDex.Router
             {
                 if (m.Groups[group].Value != "")
                 {
-                    MethodInfo pointer = typeof(T).GetMethod("Parse", new Type[] { typeof(string) });
-
-                    result = (T)pointer.Invoke(null, new object[] { m.Groups[group].Value });
+                    result = (T)typeof(T).GetMethod("Parse", new Type[] { typeof(string) }).Invoke(null, new object[] { m.Groups[group].Value });
                 }
             }
 
